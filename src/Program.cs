@@ -257,6 +257,12 @@ namespace SimphonyClientEraser
                 {
                     Console.WriteLine(error);
                 }
+
+                // A failed dump ends the run like any other error, before the drop that follows it.
+                if (process.ExitCode != 0)
+                {
+                    throw new Exception($"mysqldump exited with code {process.ExitCode}; '{dbName}' was not dropped.");
+                }
             }
         }
 

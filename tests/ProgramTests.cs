@@ -16,6 +16,8 @@ namespace SimphonyClientEraser.Tests
         // Made by .ci/run.
         const string User = "eraser_test";
         const string Password = "eraser_test_pw";
+        // May drop the tests' databases but not dump them, so mysqldump fails for it.
+        const string NoDumpUser = "eraser_nodump";
 
         readonly string workDir = Directory.CreateTempSubdirectory("eraser-").FullName;
         readonly List<string> databases = new List<string>();
@@ -104,13 +106,17 @@ namespace SimphonyClientEraser.Tests
         [Fact]
         public void ErrorsEndTheRunAndDropNothing()
         {
-            string name = NewDatabase(withRows: false);
+            string name = NewDatabase(withRows: true);
 
             Assert.Contains("Error: ", RunToEnd(User, "wrong password"));
 
             using var run = new Run(workDir);
             run.Send($"{NumberOf(run.LogIn(), name)},x");
             Assert.Contains("Error: ", run.Finish());
+
+            using var noDump = new Run(workDir);
+            noDump.Send(NumberOf(noDump.LogIn(NoDumpUser), name).ToString());
+            Assert.Contains("Error: mysqldump exited with code", noDump.Finish());
             Assert.Contains(name, Databases());
         }
 
@@ -205,10 +211,10 @@ namespace SimphonyClientEraser.Tests
             }
 
             // Answers the log-in prompts and returns the output up to the selection prompt.
-            public string LogIn()
+            public string LogIn(string user = User)
             {
                 ReadUntil("Enter MySQL username:");
-                Send(User);
+                Send(user);
                 ReadUntil("Enter MySQL password:");
                 Send(Password);
                 return ReadUntil("Enter the numbers");
