@@ -115,7 +115,6 @@ namespace SimphonyClientEraser
                             Console.WriteLine("Backup folder created.");
                         }
 
-                        // Resolve all selected names before anything is dropped
                         List<string> selectedDatabases = new List<string>();
                         // Every selection is turned into a name before any drop. Dropping a
                         // database shifts the numbering of the databases after it, so later
